@@ -5,7 +5,6 @@ namespace Astrograph.Core
     /// </summary>
     public enum BlockKind { H2, H3, Lead, Para, Box, Calc, Caption, Item, Term, Def, Table }
     public enum Tone { Gold, Azure, Rose }
-    public enum FieldKind { Text, Date, Choice, Throw }
 
     // Планетные тела; Раху и Кету — лунные узлы.
     public enum Body { Sun, Moon, Mercury, Venus, Mars, Jupiter, Saturn, Rahu, Ketu }
