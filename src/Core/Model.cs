@@ -3,7 +3,7 @@ namespace Astrograph.Core
     /// <summary>
     /// These kinds describe the blocks and fields of text content.
     /// </summary>
-    public enum BlockKind { H2, H3, Lead, Para, Box, Calc, Caption, Item, Term, Def, Table }
+    public enum BlockKind { H1, H2, H3, Lead, Para, Box, Calc, Caption, Item, Term, Def, Table, Border }
     public enum Tone { Gold, Azure, Rose }
 
     // Планетные тела; Раху и Кету — лунные узлы.
