@@ -15,6 +15,17 @@ namespace Astrograph
          // DPI awareness must be enabled before any window is created, which is why it happens in
          // the constructor.
          ThemeLibrary.DpiSupport.EnableHiDpi();
+         ThemeLibrary.ThemeManager.Applied += Palette;
+        }
+
+        /// <summary>Кисти палитры (App.xaml) вслед за темой: те же цвета, что у Controls.Schemes.</summary>
+        private void Palette()
+        {
+            Resources["Gold"] = new SolidColorBrush(Controls.Schemes.Gold);
+            Resources["Azure"] = new SolidColorBrush(Controls.Schemes.Azure);
+            Resources["Rose"] = new SolidColorBrush(Controls.Schemes.Rose);
+            Resources["Ink"] = new SolidColorBrush(Controls.Schemes.Ink);
+            Resources["InkDim"] = new SolidColorBrush(Controls.Schemes.Dim);
         }
         private void OnError(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
@@ -219,7 +230,7 @@ namespace Astrograph
                 sb.AppendLine();
                 // Block types are tested one by one rather than as a chain, so a block matching
                 // several types is written once for each.
-                foreach (Block b in s.Compute(p).Blocks)
+                foreach (object b in s.Compute(p).Blocks)
                 {
                     if (b is TilesBlock t) foreach (var tile in t.Tiles) sb.AppendLine("[" + tile.Label + ": " + tile.Value + (tile.Note != null ? " · " + tile.Note : "") + "]");
                     if (b is HeadBlock h) sb.AppendLine("\n=== " + h.Text + (h.Sub != null ? " (" + h.Sub + ")" : ""));

@@ -87,7 +87,7 @@ namespace Astrograph
             if (saved.Length > 0 && saved != "Indigo"
                 && System.Linq.Enumerable.Any(ThemeLibrary.Themes.All, t => t.Id == saved))
             {
-                ThemeManager.Apply(saved, transition: false);
+                ThemeManager.Apply(saved, transition: false, saveChoice: App.CheckTheme == null);
             }
 
             // The combo selection follows whatever theme is really active, which may differ from

@@ -54,7 +54,7 @@ namespace Astrograph.Controls
         }
 
         public static void T(Canvas c, double x, double y, string s, double size, Color col,
-                             bool center = false, bool bold = false)
+                             bool center = false, bool bold = false, bool glow = false)
         {
             // Null or empty text adds nothing to the canvas.
             if (string.IsNullOrEmpty(s)) return;
@@ -64,6 +64,7 @@ namespace Astrograph.Controls
                 FontFamily = new FontFamily(bold ? "Segoe UI Semibold, Segoe UI Symbol" : "Cambria, Segoe UI Symbol"),
                 FontStyle = bold ? FontStyles.Normal : FontStyles.Normal,
                 IsHitTestVisible = false,
+                Effect = glow ? new DropShadowEffect { BlurRadius = 14, ShadowDepth = 0, Color = col, Opacity = .85 } : null,
             };
             t.TextAlignment = center ? System.Windows.TextAlignment.Center : System.Windows.TextAlignment.Left;
             t.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -90,7 +91,7 @@ namespace Astrograph.Controls
         /// The hot state brightens the fill, thickens the stroke and adds a glow. The normal state
         /// has no effect at all.
         /// </summary>
-        public static void Disk(Canvas c, double cx, double cy, double r, Color tone, bool hot)
+        public static void Disk(Canvas c, double cx, double cy, double r, Color tone, bool hot = false)
         {
             var e = new Ellipse
             {

@@ -323,7 +323,7 @@ namespace Astrograph.Pages
         {
             try
             {
-                Result r = s.Compute(_p);
+                Reading r = s.Compute(_p);
                 // Only the first tiles block is summarised, and only its first four tiles. A
                 // result without tiles points the user to the system page.
                 TilesBlock t = r.Blocks.OfType<TilesBlock>().FirstOrDefault();

@@ -403,11 +403,4 @@ namespace Astrograph.Systems
             cv.Children.Add(e);
         }
     }
-
-    sealed class SinoEntry
-    {
-        public string Sub;
-        public string Key;
-        public string Text;
-    }
 }

@@ -245,4 +245,11 @@ namespace Astrograph.Systems
         }
 
     }
+
+    sealed class SinoEntry
+    {
+        public string Sub;
+        public string Key;
+        public string Text;
+    }
 }

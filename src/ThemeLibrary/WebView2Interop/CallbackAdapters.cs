@@ -72,4 +72,15 @@ namespace ThemeLibrary.WebView2Interop
         /// </summary>
         public void Invoke(int errorCode) { done(errorCode); }
     }
+
+    /// <summary>
+    /// The environment arrives here when the engine has started; the error code comes first.
+    /// </summary>
+    [ClassInterface(ClassInterfaceType.None)]
+    public sealed class EnvironmentCompleted : ICoreWebView2CreateCoreWebView2EnvironmentCompletedHandler
+    {
+        private readonly Action<int, ICoreWebView2Environment> done;
+        public EnvironmentCompleted(Action<int, ICoreWebView2Environment> done) { this.done = done; }
+        public void Invoke(int errorCode, ICoreWebView2Environment environment) { done(errorCode, environment); }
+    }
 }
