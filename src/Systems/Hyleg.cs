@@ -136,6 +136,93 @@ namespace Astrograph.Systems
             "Седьмой", "Восьмой", "Девятый", "Десятый", "Одиннадцатый", "Двенадцатый"
         };
 
+        public override Reading Compute(Profile p)
+        {
+            var m = p.NeedBirth();
+            var c = Chart.Of(m);
+            bool day = c.Day;
+            TimeLordTools.Lots(c, out double fortune, out _);
+            double syz = TimeLordTools.Syzygy(m, day, out bool newMoon, out double jdSyz);
+
+            // Кандидаты в порядке секты: днём Солнце, ночью Луна; Асцендент — последним.
+            var sun = Place(c, "Солнце", "☉", "светило", c[Body.Sun]);
+            var moon = Place(c, "Луна", "☽", "светило", c[Body.Moon]);
+            var lun = Place(c, newMoon ? "Новолуние до рождения" : "Полнолуние до рождения", newMoon ? "☌" : "☍", "сизигия", syz);
+            var lot = Place(c, "Жребий Фортуны", "⊗", "жребий", fortune);
+            var asc = Place(c, "Асцендент", "Асц", "угол", c.Asc);
+            asc.IsAsc = true;
+            var cands = day ? new List<Candidate> { sun, moon, lun, lot, asc } : new List<Candidate> { moon, sun, lot, lun, asc };
+            // The Ascendant always stands in the first aphetic place, so it is the fallback.
+            Candidate hy = cands.First(k => k.Aph != 0);
+
+            // Достоинства семи планет над градусом хилега.
+            int hs = Zodiac.Sign(hy.Lon), el = Zodiac.Element(hs);
+            Term(hy.Lon, out Body termLord);
+            var lords = new List<Lord>();
+            foreach (Body b in Planets.Seven)
+            {
+                var l = new Lord { Body = b };
+                if (Zodiac.Ruler[hs] == b) { l.Points += 5; l.Dignities.Add("обитель +5"); }
+                if (Planets.Exaltation(b) == hs) { l.Points += 4; l.Dignities.Add("экзальтация +4"); }
+                if (Trip[el, day ? 0 : 1] == b) { l.Points += 3; l.Dignities.Add("тройственность " + ElementGen[el] + " +3"); }
+                if (termLord == b) { l.Points += 2; l.Dignities.Add("срок +2"); }
+                if (Face(hy.Lon) == b) { l.Points += 1; l.Dignities.Add("лицо +1"); }
+                l.Sees = AspectName(c.Sign(b), hs) != null;
+                int h = c.EqualHouse(c[b]);
+                l.Angular = h % 3 == 1;
+                l.Combust = b != Body.Sun && Math.Abs(Ephemeris.Diff(c[b], c[Body.Sun])) < 8.5;
+                l.Strong = Planets.Dignity(b, c.Sign(b)) > 0;
+                lords.Add(l);
+            }
+            // Алькокоден — сильнейший владыка градуса хилега, который его видит.
+            Lord alm = lords.Where(l => l.Points > 0 && l.Sees).OrderByDescending(l => l.Points).FirstOrDefault();
+            int ah = alm == null ? 0 : c.EqualHouse(c[alm.Body]);
+            // Угловой даёт великие годы, последующий — средние, падающий — малые.
+            string kind = ah % 3 == 1 ? "великие" : ah % 3 == 2 ? "средние" : "малые";
+            double years = alm == null ? 0 : (kind == "великие" ? Great : kind == "средние" ? Mean : Small)[(int)alm.Body];
+
+            var r = new Reading();
+            r.Tiles(
+                new Tile("Рождение", day ? "дневное" : "ночное", day ? "первым ищут Солнце" : "первой ищут Луну"),
+                new Tile("Хилег", hy.IsAsc ? "Асцендент" : hy.Glyph + " " + hy.Name, Zodiac.Short(hy.Lon) + " · " + HouseWord[hy.Aph].ToLower() + " дом"),
+                alm == null
+                    ? new Tile("Алькокоден", "нет", "ни один владыка градуса хилега его не видит")
+                    : new Tile("Алькокоден", Planets.Glyph(alm.Body) + " " + Planets.Name(alm.Body), alm.Points + " очк. · " + AspectName(c.Sign(alm.Body), hs)),
+                new Tile("Годы", alm == null ? "—" : YearsWord(years), alm == null ? null : kind + " годы " + Gen(alm.Body)));
+            r.Portrait("Хилег на карте", () => DrawChart(c, cands, hy, syz, newMoon));
+
+            var calc = new System.Text.StringBuilder();
+            calc.AppendLine("Рождение " + (day ? "дневное" : "ночное") + ": Солнце " + (day ? "над" : "под") + " горизонтом; кандидаты по порядку секты.");
+            calc.AppendLine((newMoon ? "Новолуние" : "Полнолуние") + " до рождения: " + Ephemeris.FromJD(jdSyz + m.Zone / 24).ToString("dd.MM.yyyy HH:mm") + ".");
+            foreach (Candidate k in cands)
+                calc.AppendLine("  " + k.Para + (k == hy ? "  ← ХИЛЕГ" : ""));
+            calc.AppendLine();
+            calc.AppendLine("Владыки градуса хилега " + Zodiac.Short(hy.Lon) + ":");
+            foreach (Lord l in lords.OrderByDescending(x => x.Points))
+                calc.AppendLine("  " + Planets.Glyph(l.Body) + " " + Planets.Name(l.Body).PadRight(9) + l.Points.ToString().PadLeft(2) + "  "
+                    + (l.Dignities.Count > 0 ? string.Join(", ", l.Dignities) : "—")
+                    + (l.Sees ? "; видит (" + AspectName(c.Sign(l.Body), hs) + ")" : "; не видит")
+                    + (l.Angular ? ", в угле" : "") + (l.Strong ? ", в своём достоинстве" : "")
+                    + (l.Combust ? ", сожжён (" + Deg(Ephemeris.Diff(c[l.Body], c[Body.Sun])) + " от Солнца)" : ""));
+            if (alm != null)
+                calc.AppendLine("Алькокоден: " + Planets.Name(alm.Body) + " в " + ah + "-м доме (" + (ah % 3 == 1 ? "угловой" : ah % 3 == 2 ? "последующий" : "падающий")
+                    + ") → " + kind + " годы " + Gen(alm.Body) + ": " + YearsWord(years));
+            r.Calc("Расчёт", calc.ToString().TrimEnd());
+            r.Visual("Годы планет", () => DrawYears(alm?.Body, kind));
+            return r;
+        }
+
+        /// <summary>Кандидат в хилеги: равнодомный дом и афетическое место (от 5° до куспида до 25° после него).</summary>
+        private static Candidate Place(Chart c, string name, string glyph, string group, double lon)
+        {
+            var k = new Candidate { Name = name, Glyph = glyph, Group = group, Lon = lon, House = c.EqualHouse(lon) };
+            int h = (int)(Ephemeris.Norm(lon - c.Asc + 5) / 30) + 1;
+            k.Aph = AphHouses.Contains(h) ? h : 0;
+            k.Para = (name.StartsWith(glyph) ? "" : glyph + " ") + name + " (" + group + ") " + Zodiac.Short(lon) + " — " + k.House + "-й дом; "
+                + (k.Aph != 0 ? "афетическое место: " + HouseWord[k.Aph].ToLower() + " дом" : "не афетическое место");
+            return k;
+        }
+
         /// <summary>Карта с выделенным хилегом и секторами афетических домов.</summary>
         private static FrameworkElement DrawChart(Chart c, List<Candidate> cands, Candidate hy, double syz, bool newMoon)
         {

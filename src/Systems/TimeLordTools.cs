@@ -212,6 +212,7 @@ namespace Astrograph.Systems
         }
 
         public static SolidColorBrush A(byte a, Color c) => new SolidColorBrush(Color.FromArgb(a, c.R, c.G, c.B));
+        public static SolidColorBrush Brush(byte a, Color c) => A(a, c);
 
         public static void Halo(Canvas cv, double cx, double cy, double r, Color tone)
         {
@@ -250,6 +251,9 @@ namespace Astrograph.Systems
             cv.Children.Add(t);
             return t;
         }
+
+        public static TextBlock Text(Canvas cv, Point p, string s, double size, Color col, bool bold = false,
+            string font = null) => C(cv, p, s, size, col, bold, font);
 
         public static void Glow(UIElement e, Color c, double blur = 16)
         {
