@@ -15,6 +15,7 @@ namespace Astrograph.Systems
     {
         // 13°20′ на накшатру; 27 накшатр = 360°.
         public const double Span = 360.0 / 27.0;
+        public const double NakshatraPath = Span, NakSize = Span, PadaPath = Span / 4;
 
         public static readonly string[] Nakshatras =
         {
