@@ -403,4 +403,11 @@ namespace Astrograph.Systems
             cv.Children.Add(e);
         }
     }
+
+    sealed class SinoEntry
+    {
+        public string Sub;
+        public string Key;
+        public string Text;
+    }
 }

@@ -245,11 +245,4 @@ namespace Astrograph.Systems
         }
 
     }
-
-    sealed class SinoEntry
-    {
-        public string Sub;
-        public string Key;
-        public string Text;
-    }
 }
