@@ -21,7 +21,6 @@ namespace ThemeLibrary
         public static IReadOnlyList<Theme> All { get; } = new[]
         {
             new Theme { Id = "Indigo", Name = "Индиго", Group = "Тёмные", Accent = Rgb(0xF2C96B), Accent2 = Rgb(0x8FB8FF), Text = Rgb(0xF1EEFF), TextDim = Rgb(0xABA8D2) },
-            new Theme { Id = "Malachite", Name = "Малахит", Group = "Тёмные", Accent = Rgb(0xE8C872), Accent2 = Rgb(0x7FD8B8), Text = Rgb(0xEAF6F0), TextDim = Rgb(0x9CC2B2) },
             new Theme { Id = "Parchment", Name = "Пергамент", Group = "Светлые", Accent = Rgb(0x8A5A12), Accent2 = Rgb(0x2F5D9E), Text = Rgb(0x2B2118), TextDim = Rgb(0x6E6152) },
         };
 
