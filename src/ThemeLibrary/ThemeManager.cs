@@ -41,7 +41,6 @@ namespace ThemeLibrary
             Color bg = t.IsLight ? Color.FromRgb(0xF6, 0xF1, 0xE7) : Color.FromRgb(0x0B, 0x0A, 0x1F);
             r["Theme.Window.Background"] = new LinearGradientBrush(Mix(bg, t.Accent2, 0.10), Mix(bg, t.Accent, 0.04), 65);
             r["Theme.Text"] = new SolidColorBrush(t.Text);
-            r["Theme.TextDim"] = new SolidColorBrush(t.TextDim);
             r["Theme.Accent"] = new SolidColorBrush(t.Accent);
             r["Theme.Accent2"] = new SolidColorBrush(t.Accent2);
             // Cards are a veil of the text colour: light on dark themes, dark on light ones.
