@@ -536,10 +536,10 @@ namespace Astrograph.Systems
             for (int i = 0; i < 3; i++)
             {
                 Schemes.Box(canvas, step[i] - 84, 38, 168, 330, cols[i], Schemes.Hair, false);
-                Schemes.T(canvas, step[i], 46, names[i], 14, Schemes.Dim, bold: true, glow: false);
+                Schemes.T(canvas, step[i], 46, names[i], 14, Schemes.Dim, center: true, bold: true, glow: false);
                 var no = i == 1 ? c.MutNo : i == 2 ? c.ChNo : c.No;
-                Schemes.T(canvas, step[i], 64, no + " " + h[i].HanName, 28, Schemes.Gold, bold: true);
-                Schemes.T(canvas, step[i], 102, "«" + h[i].Name + "»", 14, Schemes.Ink, bold: true, glow: false);
+                Schemes.T(canvas, step[i], 64, no + " " + h[i].HanName, 28, Schemes.Gold, center: true, bold: true);
+                Schemes.T(canvas, step[i], 102, "«" + h[i].Name + "»", 14, Schemes.Ink, center: true, bold: true, glow: false);
 
                 for (int first = 0; first < 6; first++)
                 {
@@ -560,8 +560,8 @@ namespace Astrograph.Systems
                 var trigramSwitch2 = i == 1 ? c.MutLower : i == 2 ? c.ChLower : c.Lower;
                 var trigUpper = trigramSwitch1;
                 var trigLower = trigramSwitch2;
-                Schemes.T(canvas, step[i], top + 26, Sym[trigUpper] + " " + Han[trigUpper] + " над " + Sym[trigLower] + " " + Han[trigLower], 14, Schemes.Ink, bold: true, glow: false);
-                Schemes.T(canvas, step[i], top + 46, Image[trigUpper] + " · " + Image[trigLower].ToLower(), 12, Schemes.Dim, bold: true, glow: false);
+                Schemes.T(canvas, step[i], top + 26, Sym[trigUpper] + " " + Han[trigUpper] + " над " + Sym[trigLower] + " " + Han[trigLower], 14, Schemes.Ink, center: true, bold: true, glow: false);
+                Schemes.T(canvas, step[i], top + 46, Image[trigUpper] + " · " + Image[trigLower].ToLower(), 12, Schemes.Dim, center: true, bold: true, glow: false);
             }
 
             // 体 and 用 marks beside the main hexagram's trigrams
@@ -582,16 +582,16 @@ namespace Astrograph.Systems
 
             // ступени: отношения к телу в начале, середине и конце
             var relU = 168.0 + 212;
-            Schemes.T(canvas, step[0], relU, RelHan[c.Rel], 22, RelColor(c.Rel), bold: true);
-            Schemes.T(canvas, step[0], relU + 30, RelVerdict[c.Rel], 13, Schemes.Ink, bold: true, glow: false);
+            Schemes.T(canvas, step[0], relU, RelHan[c.Rel], 22, RelColor(c.Rel), center: true, bold: true);
+            Schemes.T(canvas, step[0], relU + 30, RelVerdict[c.Rel], 13, Schemes.Ink, center: true, bold: true, glow: false);
             var relStep = c.RelMutUpper == c.RelMutLower ? RelHan[c.RelMutUpper] + " ×2" : RelHan[c.RelMutUpper] + " · " + RelHan[c.RelMutLower];
             // Any rose relation in the middle step colours it rose. Otherwise the smaller relation
             // index picks the colour.
             var pickMid = RelColor(c.RelMutUpper) == Schemes.Rose || RelColor(c.RelMutLower) == Schemes.Rose ? 4 : Math.Min(c.RelMutUpper, c.RelMutLower);
-            Schemes.T(canvas, step[1], relU, relStep, c.RelMutUpper == c.RelMutLower ? 22 : 18, RelColor(pickMid), bold: true);
-            Schemes.T(canvas, step[1], relU + 30, "середина пути", 13, Schemes.Ink, bold: true, glow: false);
-            Schemes.T(canvas, step[2], relU, RelHan[c.RelCh], 22, RelColor(c.RelCh), bold: true);
-            Schemes.T(canvas, step[2], relU + 30, RelVerdict[c.RelCh], 13, Schemes.Ink, bold: true, glow: false);
+            Schemes.T(canvas, step[1], relU, relStep, c.RelMutUpper == c.RelMutLower ? 22 : 18, RelColor(pickMid), center: true, bold: true);
+            Schemes.T(canvas, step[1], relU + 30, "середина пути", 13, Schemes.Ink, center: true, bold: true, glow: false);
+            Schemes.T(canvas, step[2], relU, RelHan[c.RelCh], 22, RelColor(c.RelCh), center: true, bold: true);
+            Schemes.T(canvas, step[2], relU + 30, RelVerdict[c.RelCh], 13, Schemes.Ink, center: true, bold: true, glow: false);
 
             // пять стихий 五行: 相生 — золотой круг, 相克 — пунктирная пентаграмма
             double cx = W / 2, cy = 626, rad = 118, cut = 36;
@@ -613,9 +613,9 @@ namespace Astrograph.Systems
             {
                 bool body = k == bp;
                 Schemes.Disk(canvas, pos[k].X, pos[k].Y, cut, body ? Schemes.Gold : k == SeasonPhase[season] ? Schemes.Azure : Schemes.Dim, body);
-                Schemes.T(canvas, pos[k].X, pos[k].Y - 20, China.Phases[k], 13, body ? Schemes.Gold : Schemes.Ink, bold: true, glow: body);
+                Schemes.T(canvas, pos[k].X, pos[k].Y - 20, China.Phases[k], 13, body ? Schemes.Gold : Schemes.Ink, center: true, bold: true, glow: body);
                 var tri = string.Join(" ", Enumerable.Range(1, 8).Where(t => Phase[t] == k).Select(t => Han[t]));
-                Schemes.T(canvas, pos[k].X, pos[k].Y - 2, tri, 15, Schemes.Ink, bold: true, glow: false);
+                Schemes.T(canvas, pos[k].X, pos[k].Y - 2, tri, 15, Schemes.Ink, center: true, bold: true, glow: false);
                 var roles = new List<string>();
                 if (body) roles.Add("体"); if (Phase[c.Use] == k) roles.Add("用");
                 if (Phase[c.MutUpper] == k || Phase[c.MutLower] == k) roles.Add("互");
@@ -625,11 +625,11 @@ namespace Astrograph.Systems
                     // Role labels are pushed outward along the ray from the centre, so they clear
                     // the disk.
                     var dx = pos[k].X - cx; var dy = pos[k].Y - cy; var length = Math.Sqrt(dx * dx + dy * dy);
-                    Schemes.T(canvas, pos[k].X + dx / length * (cut + 22), pos[k].Y + dy / length * (cut + 16) - 10, string.Join(" ", roles.ToArray()), 16, body ? Schemes.Gold : Schemes.Azure, bold: true);
+                    Schemes.T(canvas, pos[k].X + dx / length * (cut + 22), pos[k].Y + dy / length * (cut + 16) - 10, string.Join(" ", roles.ToArray()), 16, body ? Schemes.Gold : Schemes.Azure, center: true, bold: true);
                 }
             }
-            Schemes.T(canvas, cx, H - 50, "Пять стихий: золото — порождение, пунктир — подавление; синий круг — стихия сезона", 12, Schemes.Dim, bold: true, glow: false);
-            Schemes.T(canvas, cx, H - 28, "Сезон: " + SeasonRu[season] + " · тело " + China.Phases[bp] + " — " + ChinaAsk.StateHan[state] + " " + StateRu[state], 14, state <= 1 ? Schemes.Gold : Schemes.Rose, bold: true, glow: false);
+            Schemes.T(canvas, cx, H - 50, "Пять стихий: золото — порождение, пунктир — подавление; синий круг — стихия сезона", 12, Schemes.Dim, center: true, bold: true, glow: false);
+            Schemes.T(canvas, cx, H - 28, "Сезон: " + SeasonRu[season] + " · тело " + China.Phases[bp] + " — " + ChinaAsk.StateHan[state] + " " + StateRu[state], 14, state <= 1 ? Schemes.Gold : Schemes.Rose, center: true, bold: true, glow: false);
             return canvas;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Astrograph.Core;
 using Xunit;
 
@@ -53,6 +54,32 @@ namespace Astrograph.Tests
             Assert.StartsWith("Укажите поле «Время»", Assert.Throws<NeedInput>(() => Birth(time: "25:00").NeedBirth()).Message);
             Assert.StartsWith("Не удалось прочесть широту", Assert.Throws<NeedInput>(() => Birth(lat: "север").NeedBirth()).Message);
             Assert.StartsWith("Не удалось прочесть пояс", Assert.Throws<NeedInput>(() => Birth(zone: "+15").NeedBirth()).Message);
+        }
+
+        [Fact]
+        public void KeepsValuesBetweenSessions()
+        {
+            var file = Path.Combine(Profile.Folder, "profile.txt");
+            var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            try
+            {
+                var p = new Profile();
+                p.Register(Field.Name); p.Register(Field.Question);
+                p[Field.Name.Key] = "Михаил Пупин";
+                p[Field.Question.Key] = "a=b=c?";
+                p["theme"] = "Parchment";
+                p.Save();
+
+                var q = Profile.Load();
+                Assert.Equal("a=b=c?", q[Field.Question.Key]);
+                Assert.Equal("Parchment", q["theme"]);
+                q.Register(Field.Name);
+                Assert.Equal("Михаил Пупин", q[Field.Name.Key]);
+            }
+            finally
+            {
+                if (before == null) File.Delete(file); else File.WriteAllBytes(file, before);
+            }
         }
     }
 }
