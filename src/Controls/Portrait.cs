@@ -109,9 +109,9 @@ namespace Astrograph.Controls
                 for (int i = 0; i < orbit.Count; i++)
                 {
                     double y = 56 + i * 92 + 46;
-                    // The arrow runs from x 206 to 158. Arrow trims 36 units from the start and 50
-                    // from the end, and the result clears both orbs.
-                    Arrow(c, new Point(206, y), new Point(158, cy), Azure);
+                    // The arrow runs between the orb centres, x 253 to 103. Arrow trims 36 units
+                    // from the start and 50 from the end, and the result clears both orbs.
+                    Arrow(c, new Point(253, y), new Point(103, cy), Azure);
                     Orb(c, 253, y, 30, orbit[i].Value, orbit[i].Label, orbit[i].Note, i % 2 == 0 ? Azure : Rose);
                 }
             return c;

@@ -177,10 +177,14 @@ namespace Astrograph.Controls
             double gapDeg = minGap / r * 180.0 / Math.PI;
             double[] d = order.Select(p => Ephemeris.Norm(p.Lon - asc)).ToArray();
             // Each pass only moves later points forward, so a point pushed by one neighbour may
-            // crowd the next; several passes let the spacing settle.
+            // crowd the next; several passes let the spacing settle. The first point is also
+            // pushed clear of the last one across the 0/360 seam.
             for (int pass = 0; pass < 20; pass++)
+            {
                 for (int i = 1; i < d.Length; i++)
                     if (d[i] - d[i - 1] < gapDeg) d[i] = d[i - 1] + gapDeg;
+                if (d.Length > 1 && d[0] + 360 - d[d.Length - 1] < gapDeg) d[0] = d[d.Length - 1] + gapDeg - 360;
+            }
             for (int i = 0; i < order.Count; i++)
             {
                 var p = order[i];

@@ -634,10 +634,10 @@ namespace Astrograph.Systems
                     int ysb2 = YearIndex(yy), ybr2 = ysb2 % 12;
                     var nw = natal.Select(n => new Node(n.Label, n.Branch, false, n.Col)).ToList();
                     nw.Add(new Node("удача", tStem % 12, false));
-                    nw.Add(new Node("год", ybr2, true));
+                    nw.Add(new Node("год " + Bn(ybr2), ybr2, true));
                     // Each row is already the year's own, so the year label is stripped from the
-                    // "Where" text.
-                    var links = string.Join("; ", Relations(nw).Select(x => x.Name.Split(' ')[0] + " " + x.Name.Split(' ')[1] + " (" + x.Where.Replace("год — ", "").Replace(" — год", "") + ")"));
+                    // "Where" text; the natal year pillar keeps its own label "год".
+                    var links = string.Join("; ", Relations(nw).Select(x => x.Name.Split(' ')[0] + " " + x.Name.Split(' ')[1] + " (" + x.Where.Replace("год " + Bn(ybr2) + " — ", "").Replace(" — год " + Bn(ybr2), "") + ")"));
                     yrows.Add(new[] { yy + (yy == ty ? " ◀" : ""), Gz(ysb2), GodHan[God(dm, ysb2 % 10)] + " / " + GodHan[God(dm, Hidden[ybr2][0])], links });
                 }
                 r.Visual("Годы столпа удачи " + Gz(tStem), () => Vis.Table(new[] { "Год", "Столп", "Боги", "Связи с картой и удачей" }, yrows));

@@ -211,10 +211,10 @@ namespace Astrograph.Systems
             if (m.Count != 16)
                 throw new NeedInput("Нужно ровно шестнадцать чисел — по одному на ряд черт; "
                     + "сейчас их " + m.Count + ".");
-            // A run is cut to its first 6 digits so that int.Parse cannot overflow on a long
-            // input. Only the parity of each number matters after this point.
+            // A run is cut to its last 6 digits so that int.Parse cannot overflow on a long
+            // input; they keep its parity, which is all that matters after this point.
             var counts = m.Cast<Match>()
-                .Select(x => int.Parse(x.Value.Length > 6 ? x.Value.Substring(0, 6) : x.Value)).ToArray();
+                .Select(x => int.Parse(x.Value.Length > 6 ? x.Value.Substring(x.Value.Length - 6) : x.Value)).ToArray();
 
             // 1. четыре матери и четыре дочери
             var mother = new int[4][];

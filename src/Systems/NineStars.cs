@@ -252,9 +252,10 @@ namespace Astrograph.Systems
             r.Card(bk.Entry("Звезда месяца — внутренний нрав", "Звезда месяца " + bmStar, null), Tone.Azure, null);
             r.Card(bk.Entry("Звезда года × звезда месяца", by + "–" + bmStar, null), Tone.Gold,
                 "Сочетание " + by + "–" + bmStar + ": звезда года " + Star[by] + ", звезда месяца " + Star[bmStar]);
-            // Boundary warning: the birth falls within 2 days of the spring start or 1.5 days of
-            // the month term, where the zone or time can change the star.
-            if (Math.Abs(mine.Jd - mine.Lichun) < 2 || Math.Abs(mine.Jd - mine.MonthTerm) < 1.5)
+            // Boundary warning: the birth falls within 2 days of a spring start or 1.5 days of a
+            // month term, the last one or the next, where the zone or time can change the star.
+            if (Math.Abs(mine.Jd - mine.Lichun) < 2 || MonthTermJd(mine.Year + 1, 0) - mine.Jd < 2
+                || Math.Abs(mine.Jd - mine.MonthTerm) < 1.5 || MonthTermJd(mine.Year + (mine.K + 1) / 12, (mine.K + 1) % 12) - mine.Jd < 1.5)
                 r.Card("Рождение на границе срока", SinoKit.Para(bk, "Особые случаи", "Рождение на границе года"), Tone.Rose);
             r.Head("Год " + now.Year + ": " + PalaceName[I], "звезда " + by + " во дворце «" + PalaceMeaning[I] + "» годового квадрата с " + yc + " в центре");
             r.Card(bk.Entry("Девять дворцов года", PalaceEntry[I], null), Tone.Gold, null);

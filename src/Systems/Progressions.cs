@@ -43,9 +43,9 @@ namespace Astrograph.Systems
 
             double jb = b.JdUT, jNow = jb + N;
             double birthYear = YearFraction(b.Local);
-            // Span of days scanned for ingresses, phases and stations: 90 up to age 89, N+1 up to
-            // 110 so the target date stays inside the scan, and back to 90 beyond that.
-            double life = N <= 89 ? 90 : N <= 110 ? N + 1 : 90;     // the treatise's own day span, with a little headroom over a long life
+            // Span of days scanned for ingresses, phases and stations: 90 up to age 89, N+1 beyond
+            // that so the target date stays inside the scan.
+            double life = N <= 89 ? 90 : N + 1;     // the treatise's own day span, with a little headroom over a long life
 
             var nat = new double[9];
             for (int i = 0; i < 7; i++) nat[i] = c[Seven[i]];
