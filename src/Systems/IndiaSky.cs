@@ -14,8 +14,8 @@ namespace Astrograph.Systems
     internal static class IndiaSky
     {
         // 13°20′ на накшатру; 27 накшатр = 360°.
-        public const double Span = 360.0 / 27.0;
-        public const double NakshatraPath = Span, NakSize = Span, PadaPath = Span / 4;
+        public const double NakshatraPath = 360.0 / 27.0;
+        public const double PadaPath = NakshatraPath / 4;
 
         public static readonly string[] Nakshatras =
         {
@@ -71,10 +71,10 @@ namespace Astrograph.Systems
         public static string GlyphName(Body b) => Planets.Glyph(b) + " " + Planets.Name(b);
 
         /// <summary>
-        /// Math.Min guards the top edge: if Norm returns a value whose division by Span rounds to
+        /// Math.Min guards the top edge: if Norm returns a value whose division by NakshatraPath rounds to
         /// 27, index 26 is used instead of running past the table.
         /// </summary>
-        public static int Nakshatra(double sid) => Math.Min(26, (int)(Ephemeris.Norm(sid) / Span));
+        public static int Nakshatra(double sid) => Math.Min(26, (int)(Ephemeris.Norm(sid) / NakshatraPath));
         /// <summary>
         /// Example: index 9 (Magha) gives 9 % 9 = 0, Ketu, as for Ashvini; each lord rules three
         /// mansions.
@@ -82,7 +82,7 @@ namespace Astrograph.Systems
         public static Body Lord(int nak) => DashaOrder[nak % 9];
 
         // Пада — четверть накшатры (3°20′ дуги), 1…4.
-        public static int Pada(double sid) => Math.Min(4, (int)((Ephemeris.Norm(sid) - Nakshatra(sid) * Span) / (Span / 4.0)) + 1);
+        public static int Pada(double sid) => Math.Min(4, (int)((Ephemeris.Norm(sid) - Nakshatra(sid) * NakshatraPath) / PadaPath) + 1);
 
         /// <summary>
         /// The label is 1-based while nak is 0-based: nak 0 prints "1 Ашвини".

@@ -18,7 +18,7 @@ namespace Astrograph.Systems
         public override string Icon => "\uE787";
         public override Field[] Fields => new[] { Field.Date, Field.Time, Field.Place, Field.Lat, Field.Lon, Field.Zone, Field.Target, Field.TargetTime };
 
-        sealed class Part5
+        sealed class Limbs
         {
             public Moment M; public double Jd;
             public double SunTrop, MoonTrop, SunSid, MoonSid, Elong, Sum, Ay;
@@ -157,9 +157,9 @@ namespace Astrograph.Systems
             return r;
         }
 
-        static string MonthText(Part5 x) => (x.Adhika ? "адхика " : "") + Months[x.Month] + ", " + (x.Light ? "шукла" : "кришна") + "-пакша";
+        static string MonthText(Limbs x) => (x.Adhika ? "адхика " : "") + Months[x.Month] + ", " + (x.Light ? "шукла" : "кришна") + "-пакша";
 
-        static void Cards(Reading r, Book b, Part5 x, string word)
+        static void Cards(Reading r, Book b, Limbs x, string word)
         {
             // Natal-only output depends on this exact label, so renaming the word passed in
             // changes what is rendered.
@@ -209,9 +209,9 @@ namespace Astrograph.Systems
 
         #region вычисления
 
-        static Part5 Make(Moment m)
+        static Limbs Make(Moment m)
         {
-            var x = new Part5 { M = m, Jd = m.JdUT };
+            var x = new Limbs { M = m, Jd = m.JdUT };
             double jd = m.JdUT;
             x.Ay = Ephemeris.Ayanamsa(jd);
             x.SunTrop = Ephemeris.Sun(jd);
@@ -238,7 +238,7 @@ namespace Astrograph.Systems
             IndiaSky.Bounds(IndiaSky.Elongation, (x.K - 1) * 6, 6, jd, 12.19, out x.KStart, out x.KEnd);
             // N is 0-based here, while T, K and Y are 1-based, so the start is N × 13.333° without
             // the −1 used in the other three calls.
-            IndiaSky.Bounds(IndiaSky.MoonSid, x.N * (360.0 / 27.0), 360.0 / 27.0, jd, 13.18, out x.NStart, out x.NEnd);
+            IndiaSky.Bounds(IndiaSky.MoonSid, x.N * IndiaSky.NakshatraPath, IndiaSky.NakshatraPath, jd, 13.18, out x.NStart, out x.NEnd);
             IndiaSky.Bounds(IndiaSky.YogaSum, (x.Y - 1) * (360.0 / 27.0), 360.0 / 27.0, jd, 14.17, out x.YStart, out x.YEnd);
 
             var d0 = m.Local.Date;
@@ -290,7 +290,7 @@ namespace Astrograph.Systems
             return x;
         }
 
-        static void Special(Part5 x)
+        static void Special(Limbs x)
         {
             int v = x.Vara;
             // The combination tables store stars 1-based, while N is 0-based.
@@ -365,7 +365,7 @@ namespace Astrograph.Systems
 
         #region расчёт и нарисованный круг
 
-        static string CalcText(Part5 x, bool natal)
+        static string CalcText(Limbs x, bool natal)
         {
             var m = x.M;
             var sb = new System.Text.StringBuilder();
@@ -384,8 +384,8 @@ namespace Astrograph.Systems
             if (x.K >= 2 && x.K <= 57)
                 sb.AppendLine("         (" + x.K + " − 2) mod 7 = " + ((x.K - 2) % 7) + " → " + ((x.K - 2) % 7 + 1) + "-я подвижная: " + x.Karana);
             else sb.AppendLine("         неподвижная карана: " + x.Karana);
-            sb.AppendLine("НАКШАТРА " + IndiaSky.Num(x.MoonSid) + " : 13,333 = " + IndiaSky.Num(x.MoonSid / (360.0 / 27.0)) + " → " + (x.N + 1) + "-я: " + IndiaSky.Nakshatras[x.N] + " (хозяин " + Planets.Name(IndiaSky.Lord(x.N)) + ")");
-            double npad = (x.MoonSid - x.N * (360.0 / 27.0)) / (360.0 / 27.0);
+            sb.AppendLine("НАКШАТРА " + IndiaSky.Num(x.MoonSid) + " : 13,333 = " + IndiaSky.Num(x.MoonSid / IndiaSky.NakshatraPath) + " → " + (x.N + 1) + "-я: " + IndiaSky.Nakshatras[x.N] + " (хозяин " + Planets.Name(IndiaSky.Lord(x.N)) + ")");
+            double npad = (x.MoonSid - x.N * IndiaSky.NakshatraPath) / IndiaSky.NakshatraPath;
             sb.AppendLine("         пада: " + IndiaSky.Num(npad) + " × 4 = " + IndiaSky.Num(npad * 4, "0.00") + " → " + x.Pada + "-я пада");
             double yogaDone = (x.Sum - (x.Y - 1) * (360.0 / 27.0)) / (360.0 / 27.0);
             sb.AppendLine("ЙОГА     " + IndiaSky.Num(x.SunSid) + " + " + IndiaSky.Num(x.MoonSid) + " = " + IndiaSky.Num(x.Sum) + " = " + IndiaSky.Dm(x.Sum));
@@ -421,7 +421,7 @@ namespace Astrograph.Systems
         }
 
         /// <summary>Круг: 30 титхи, кольцо каран и дуга элонгации; в центре пять частей рождения.</summary>
-        static FrameworkElement DrawWheel(Part5 x, Part5 z)
+        static FrameworkElement DrawWheel(Limbs x, Limbs z)
         {
             double s = 620, cx = 310, cy = 322, rOut = 300;
             // The extra 30 px of height holds the legend drawn below y = s.

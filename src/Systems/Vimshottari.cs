@@ -227,7 +227,7 @@ namespace Astrograph.Systems
             // Fraction of the Moon's nakshatra already traversed, in [0,1). If the Moon sits 5°
             // into a 13°20′ nakshatra, passed = 0.375; for a 10-year lord that leaves (1 − 0.375)
             // × 10 = 6.25 years of the first dasha.
-            double passed = (moon - nak * IndiaSky.NakSize) / IndiaSky.NakSize;
+            double passed = (moon - nak * IndiaSky.NakshatraPath) / IndiaSky.NakshatraPath;
             double remainYr = (1 - passed) * full;
 
             // --- махадаши: остаток первой ведёт обратный отсчёт от рождения,
@@ -275,9 +275,9 @@ namespace Astrograph.Systems
                 calc.AppendLine("  " + Planets.Glyph(b) + " " + Planets.Name(b).PadRight(9) + Zodiac.Short(S.Sid[(int)b]).PadRight(10) + S.House(b).ToString().PadLeft(2) + "-й дом" + (S.C.Retro(b) ? "  R" : ""));
             calc.AppendLine();
             calc.AppendLine("Луна сидерическая " + Zodiac.Short(moon) + " = " + IndiaSky.Num(moon, "0.000") + "°");
-            calc.AppendLine(IndiaSky.Num(moon, "0.000") + " : 13,333 = " + IndiaSky.Num(moon / IndiaSky.NakSize, "0.000") + " → целая часть " + nak + ", накшатра № " + (nak + 1) + " — " + IndiaSky.Nakshatras[nak]);
-            calc.AppendLine(IndiaSky.Nakshatras[nak] + ": " + IndiaSky.Dm(nak * IndiaSky.NakSize) + " – " + IndiaSky.Dm((nak + 1) * IndiaSky.NakSize) + " (" + Zodiac.Short(nak * IndiaSky.NakSize) + " – " + Zodiac.Short((nak + 1) * IndiaSky.NakSize - 1e-9) + "), хозяин — " + Planets.Name(lord) + ", " + full + " лет");
-            calc.AppendLine("пройдено (" + IndiaSky.Num(moon, "0.000") + " − " + IndiaSky.Num(nak * IndiaSky.NakSize, "0.000") + ") : 13,333 = " + IndiaSky.Num(passed, "0.0000") + " (" + IndiaSky.Num(passed * 100, "0.0") + " % накшатры)");
+            calc.AppendLine(IndiaSky.Num(moon, "0.000") + " : 13,333 = " + IndiaSky.Num(moon / IndiaSky.NakshatraPath, "0.000") + " → целая часть " + nak + ", накшатра № " + (nak + 1) + " — " + IndiaSky.Nakshatras[nak]);
+            calc.AppendLine(IndiaSky.Nakshatras[nak] + ": " + IndiaSky.Dm(nak * IndiaSky.NakshatraPath) + " – " + IndiaSky.Dm((nak + 1) * IndiaSky.NakshatraPath) + " (" + Zodiac.Short(nak * IndiaSky.NakshatraPath) + " – " + Zodiac.Short((nak + 1) * IndiaSky.NakshatraPath - 1e-9) + "), хозяин — " + Planets.Name(lord) + ", " + full + " лет");
+            calc.AppendLine("пройдено (" + IndiaSky.Num(moon, "0.000") + " − " + IndiaSky.Num(nak * IndiaSky.NakshatraPath, "0.000") + ") : 13,333 = " + IndiaSky.Num(passed, "0.0000") + " (" + IndiaSky.Num(passed * 100, "0.0") + " % накшатры)");
             calc.AppendLine("остаток (1 − " + IndiaSky.Num(passed, "0.0000") + ") × " + full + " = " + IndiaSky.Num(remainYr, "0.000") + " года = " + Math.Round(remainYr * Year) + " суток");
             calc.AppendLine("даша " + IndiaSky.Gen(lord) + ": от рождения " + date(m.JdUT) + " до " + date(start0 + full * Year));
             calc.AppendLine("(полная даша " + IndiaSky.Gen(lord) + " «началась» бы " + date(start0) + ", за " + IndiaSky.Num(passed * full, "0.00") + " года до рождения)");
