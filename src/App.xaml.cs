@@ -130,12 +130,12 @@ namespace Astrograph
                     Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle,
                         new Action(() => frame.Continue = false));
                     System.Windows.Threading.Dispatcher.PushFrame(frame);
-                    double w_ = 1360, h_ = 880;
+                    double width = 1360, height = 880;
                     // An optional size such as "1600x900" replaces the default 1360x880. A fourth
                     // argument that starts with theme= is not treated as a size.
                     if (e.Args.Length >= 4 && !e.Args[3].StartsWith("theme="))
-                    { var d = e.Args[3].ToLowerInvariant().Split('x'); w_ = double.Parse(d[0]); h_ = double.Parse(d[1]); }
-                    w.SaveSnapshot(e.Args[1], w_, h_, includeSearch: true);
+                    { var d = e.Args[3].ToLowerInvariant().Split('x'); width = double.Parse(d[0]); height = double.Parse(d[1]); }
+                    w.SaveSnapshot(e.Args[1], width, height, includeSearch: true);
                 }
                 catch (Exception ex) { File.WriteAllText(e.Args[1] + ".txt", ex.ToString(), System.Text.Encoding.UTF8); }
                 Shutdown(); return;

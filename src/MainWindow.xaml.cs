@@ -154,7 +154,7 @@ namespace Astrograph
             // Pages are built lazily on first selection and cached per button, so switching back
             // keeps a page's state; the cache is dropped only by RebuildPages.
             if (!_pages.TryGetValue(rb, out var page)) { page = _nav[rb](); _pages[rb] = page; PageHost.Children.Add(page); }
-            foreach (UIElement el in PageHost.Children) el.Visibility = (object)el == page ? Visibility.Visible : Visibility.Collapsed;
+            foreach (UIElement el in PageHost.Children) el.Visibility = el == page ? Visibility.Visible : Visibility.Collapsed;
             if (page is OraclePage op) { PageTitle.Text = op.System.Book.Title; op.Shown(); }
             else if (page is SummaryPage sp) { PageTitle.Text = "Сводный портрет"; sp.Shown(); }
             else PageTitle.Text = "Библиотека";

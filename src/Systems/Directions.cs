@@ -314,16 +314,16 @@ public sealed class Directions : NumSystem
         }
 
         // все дирекции жизни до 90° дуги
-        var sb16 = new StringBuilder();
-        sb16.AppendLine("Возраст   Год      Дирекция          Дуга     Когда");
+        var allText = new StringBuilder();
+        allText.AppendLine("Возраст   Год      Дирекция          Дуга     Когда");
         foreach (var h in all)
-            sb16.AppendLine(Num(h.Age, 2).PadLeft(6) + "   " + Num(g + h.Age, 1).PadRight(7) + "  " + h.Short.PadRight(16)
+            allText.AppendLine(Num(h.Age, 2).PadLeft(6) + "   " + Num(g + h.Age, 1).PadRight(7) + "  " + h.Short.PadRight(16)
                 + Num(h.Arc, 2).PadLeft(6) + "°   " + When(birth.Local, h.Age) + (Math.Abs(h.Age - ageT) <= 1 ? "   ◄ у даты" : ""));
         // Counts the hits falling before age 87.5, as shown in the summary line.
-        int untilFif = all.Count(h => h.Age < 87.5);
-        sb16.AppendLine();
-        sb16.AppendLine("Всего " + all.Count + " дирекций до 90° дуги (до " + Num(maxAge, 1) + " лет); до 87,5 лет — " + untilFif + ".");
-        r.Calc("Все дирекции до 90° дуги", sb16.ToString());
+        int before875 = all.Count(h => h.Age < 87.5);
+        allText.AppendLine();
+        allText.AppendLine("Всего " + all.Count + " дирекций до 90° дуги (до " + Num(maxAge, 1) + " лет); до 87,5 лет — " + before875 + ".");
+        r.Calc("Все дирекции до 90° дуги", allText.ToString());
         r.Head("Все дирекции жизни по десятилетиям", "толкования свода; касания Части Фортуны — в таблице выше");
         for (int dec = 0; dec * 10 < maxAge; dec++)
         {

@@ -222,9 +222,9 @@ namespace Astrograph.Systems
             sb.AppendLine();
             sb.AppendLine("На дату " + targetDay.ToString("dd.MM.yyyy") + (t0 == null ? " (сегодня)" : "")
                           + ": год Девяти звёзд " + now.Year + (targetDay.Year != now.Year ? " — ещё до Начала весны " + targetDay.Year : ""));
-            string dummy;
-            YearStar(now.Year, out dummy);
-            sb.AppendLine("  " + dummy + " → в центре " + Ordinal[yc]);
+            string steps;
+            YearStar(now.Year, out steps);
+            sb.AppendLine("  " + steps + " → в центре " + Ordinal[yc]);
             sb.AppendLine("  Полёт: " + string.Join(", ", Enumerable.Range(0, 9).Select(i => PalaceShort[i] + " " + StarAt(i, yc))));
             sb.AppendLine("  Звезда " + by + " → " + PalaceName[I].ToUpper() + (I > 0 ? " (" + PalaceTrigram[I] + ")" : ""));
             // A check line on the year-palace rule: the birth star moves forward one palace per
@@ -299,7 +299,7 @@ namespace Astrograph.Systems
             var cycle = new System.Collections.Generic.List<string[]>();
             for (int k = start; k <= start + 9; k++)
             {
-                int s = YearStar(k, out dummy);
+                int s = YearStar(k, out steps);
                 int pal = PalaceOf(by, s);
                 cycle.Add(new[] { k + (k == now.Year ? "  ◀" : ""), s + " " + Star[s], PalaceName[pal], PalaceMeaning[pal] });
             }

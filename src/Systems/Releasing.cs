@@ -346,12 +346,12 @@ namespace Astrograph.Systems
             for (int s = 0; s < 12; s++)
             {
                 double a0 = put(s * 30), a1 = a0 + 30, mid = a0 + 15;
-                bool spi = s == sp.P.Sign, foo = s == fo.P.Sign;
+                bool spirit = s == sp.P.Sign, fortune = s == fo.P.Sign;
                 int ps = sp.Place(s), pf = fo.Place(s);
-                Color tone = spi ? Schemes.Gold : foo ? Schemes.Azure : Schemes.Ink;
+                Color tone = spirit ? Schemes.Gold : fortune ? Schemes.Azure : Schemes.Ink;
 
-                var wedge = TimeLordTools.Sector(canvas, 290, 290, 204, 266, a0, a1, TimeLordTools.A((byte)(spi || foo ? 80 : 16), tone), TimeLordTools.A(128, Schemes.Gold), 1);
-                if (spi || foo) TimeLordTools.Glow(wedge, tone, 16);
+                var wedge = TimeLordTools.Sector(canvas, 290, 290, 204, 266, a0, a1, TimeLordTools.A((byte)(spirit || fortune ? 80 : 16), tone), TimeLordTools.A(128, Schemes.Gold), 1);
+                if (spirit || fortune) TimeLordTools.Glow(wedge, tone, 16);
 
                 // кольца мест: внешнее — от Духа, внутреннее — от Фортуны
                 TimeLordTools.Sector(canvas, 290, 290, 170, 204, a0, a1, TimeLordTools.A(ps == 10 ? (byte)85 : (ps % 3 == 1 ? (byte)51 : (ps % 3 == 0 ? (byte)6 : (byte)18)), ps == 10 ? Schemes.Rose : Schemes.Gold), TimeLordTools.A(64, Schemes.Gold), 0.6);
@@ -359,8 +359,8 @@ namespace Astrograph.Systems
 
                 // знак, под ним управитель и годы знака
                 var p = TimeLordTools.P(290, 290, 235, mid);
-                TimeLordTools.C(canvas, new Point(p.X, p.Y - 14), Zodiac.Glyphs[s], 22, spi ? Schemes.Gold : foo ? Schemes.Azure : Schemes.Ink, false, "Segoe UI Symbol");
-                TimeLordTools.C(canvas, new Point(p.X, p.Y + 12), Planets.Glyph(Zodiac.Ruler[s]) + " " + SignYears[s], 13, spi || foo ? Schemes.Ink : Schemes.Dim, spi || foo);
+                TimeLordTools.C(canvas, new Point(p.X, p.Y - 14), Zodiac.Glyphs[s], 22, spirit ? Schemes.Gold : fortune ? Schemes.Azure : Schemes.Ink, false, "Segoe UI Symbol");
+                TimeLordTools.C(canvas, new Point(p.X, p.Y + 12), Planets.Glyph(Zodiac.Ruler[s]) + " " + SignYears[s], 13, spirit || fortune ? Schemes.Ink : Schemes.Dim, spirit || fortune);
 
                 // номера мест от двух жребиев
                 TimeLordTools.C(canvas, TimeLordTools.P(290, 290, 187, mid), ps.ToString(), 13, ps == 10 ? Schemes.Rose : Schemes.Gold, ps % 3 == 1);
